@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+
+namespace PcroomRemoteManager
+{
+    public static class Config
+    {
+        public const string ServerBase = "http://203.0.113.10:3000";
+
+        public const string ManifestUrl = ServerBase + "/downloads/manifest.json";
+
+        public const string DownloadsBase = ServerBase + "/downloads/";
+
+        public static string GoBase
+        {
+            get
+            {
+                string env = Environment.GetEnvironmentVariable("ELREZO_API_BASE");
+                return string.IsNullOrEmpty(env) ? ServerBase : env;
+            }
+        }
+
+        public const string ManagerVersion = "0.9.0";
+
+        public static readonly string RootDir = @"C:\RemotePrograms";
+        public static readonly string InstallersDir = Path.Combine(@"C:\RemotePrograms", "installers");
+        public static readonly string LocalManifestPath = Path.Combine(@"C:\RemotePrograms", "manifest.local.json");
+        public static readonly string ManagerLogPath = Path.Combine(@"C:\RemotePrograms", "manager.log");
+        public static readonly string LedgerLogPath = Path.Combine(@"C:\RemotePrograms", "ledger_local.log");
+
+        public static void EnsureDirs()
+        {
+            Directory.CreateDirectory(RootDir);
+            Directory.CreateDirectory(InstallersDir);
+        }
+    }
+}
