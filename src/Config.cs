@@ -6,11 +6,18 @@ namespace PcroomRemoteManager
 {
     public static class Config
     {
-        public const string ServerBase = "http://203.0.113.10:3000";
+        public static string ServerBase
+        {
+            get
+            {
+                string env = Environment.GetEnvironmentVariable("PCROOMMGR_SERVER_BASE");
+                return string.IsNullOrEmpty(env) ? "http://203.0.113.10:3000" : env;
+            }
+        }
 
-        public const string ManifestUrl = ServerBase + "/downloads/manifest.json";
+        public static string ManifestUrl { get { return ServerBase + "/downloads/manifest.json"; } }
 
-        public const string DownloadsBase = ServerBase + "/downloads/";
+        public static string DownloadsBase { get { return ServerBase + "/downloads/"; } }
 
         public static string GoBase
         {

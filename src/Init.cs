@@ -598,7 +598,7 @@ namespace PcroomRemoteManager
                     wc.Encoding = System.Text.Encoding.UTF8;
                     JavaScriptSerializer ser = new JavaScriptSerializer();
                     string req = ser.Serialize(new { pair_ticket = ticket });
-                    string resp = wc.UploadString("http://203.0.113.10:3000/api/manager/sunshine-failover", "POST", req);
+                    string resp = wc.UploadString(Config.ServerBase + "/api/manager/sunshine-failover", "POST", req);
                     return ser.Deserialize<SunshineFailoverResponse>(resp);
                 }
             }
@@ -617,7 +617,7 @@ namespace PcroomRemoteManager
                 using (WebClient wc = new WebClient())
                 {
                     wc.Encoding = System.Text.Encoding.UTF8;
-                    string resp = wc.DownloadString("http://203.0.113.10:3000/api/manager/stream-alive?host=" + Uri.EscapeDataString(host ?? ""));
+                    string resp = wc.DownloadString(Config.ServerBase + "/api/manager/stream-alive?host=" + Uri.EscapeDataString(host ?? ""));
                     var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(resp);
                     object a;
                     if (d != null && d.TryGetValue("active", out a) && a is bool) return (bool)a;
@@ -635,7 +635,7 @@ namespace PcroomRemoteManager
                 using (var wc = new WebClient())
                 {
                     wc.Encoding = System.Text.Encoding.UTF8;
-                    string resp = wc.DownloadString("http://203.0.113.10:3000/api/manager/sunshine-paired?ticket=" + Uri.EscapeDataString(ticket ?? ""));
+                    string resp = wc.DownloadString(Config.ServerBase + "/api/manager/sunshine-paired?ticket=" + Uri.EscapeDataString(ticket ?? ""));
                     var p = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<SunshinePairedResponse>(resp);
                     return p != null && p.paired;
                 }
@@ -653,7 +653,7 @@ namespace PcroomRemoteManager
                     wc.Encoding = System.Text.Encoding.UTF8;
                     JavaScriptSerializer ser = new JavaScriptSerializer();
                     string req = ser.Serialize(new { nonce = nonce });
-                    wc.UploadString("http://203.0.113.10:3000/api/manager/ping", "POST", req);
+                    wc.UploadString(Config.ServerBase + "/api/manager/ping", "POST", req);
                 }
                 return true;
             }
@@ -671,7 +671,7 @@ namespace PcroomRemoteManager
                 wc.Encoding = System.Text.Encoding.UTF8;
                 JavaScriptSerializer ser = new JavaScriptSerializer();
                 string req = ser.Serialize(new { token = token });
-                string resp = wc.UploadString("http://203.0.113.10:3000/api/manager/verify", "POST", req);
+                string resp = wc.UploadString(Config.ServerBase + "/api/manager/verify", "POST", req);
                 return ser.Deserialize<VerifyResponse>(resp);
             }
         }
@@ -686,7 +686,7 @@ namespace PcroomRemoteManager
                     wc.Encoding = System.Text.Encoding.UTF8;
                     JavaScriptSerializer ser = new JavaScriptSerializer();
                     string req = ser.Serialize(new { pair_ticket = ticket, pin = pin, client_name = clientName });
-                    string resp = wc.UploadString("http://203.0.113.10:3000/api/manager/sunshine-pin", "POST", req);
+                    string resp = wc.UploadString(Config.ServerBase + "/api/manager/sunshine-pin", "POST", req);
                     return ser.Deserialize<SunshinePinResponse>(resp);
                 }
             }
