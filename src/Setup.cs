@@ -25,6 +25,12 @@ namespace PcroomRemoteManager
         /// <summary>같은 인자로 UAC 승격 재실행. 시작했으면 true.</summary>
         public static bool RelaunchElevated(string[] args)
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                // 승격 창(UAC)은 Windows에만 있어요 — 다른 곳에서 다시 띄우면 또 권한 없이 돌아 끝없이 반복돼요.
+                Log.Error("승격 재실행은 Windows에서만 가능 — 관리자(root)로 다시 실행해 주세요");
+                return false;
+            }
             try
             {
                 string argLine = string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\""));
