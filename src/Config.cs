@@ -31,10 +31,10 @@ namespace PcroomRemoteManager
         public const string ManagerVersion = "0.9.0";
 
         public static readonly string RootDir = @"C:\RemotePrograms";
-        public static readonly string InstallersDir = Path.Combine(@"C:\RemotePrograms", "installers");
-        public static readonly string LocalManifestPath = Path.Combine(@"C:\RemotePrograms", "manifest.local.json");
-        public static readonly string ManagerLogPath = Path.Combine(@"C:\RemotePrograms", "manager.log");
-        public static readonly string LedgerLogPath = Path.Combine(@"C:\RemotePrograms", "ledger_local.log");
+        public static readonly string InstallersDir = Path.Combine(RootDir, "installers");
+        public static readonly string LocalManifestPath = Path.Combine(RootDir, "manifest.local.json");
+        public static readonly string ManagerLogPath = Path.Combine(RootDir, "manager.log");
+        public static readonly string LedgerLogPath = Path.Combine(RootDir, "ledger_local.log");
 
         public static void EnsureDirs()
         {
