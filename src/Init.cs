@@ -76,7 +76,7 @@ namespace PcroomRemoteManager
                 }
             }
             try { Console.OutputEncoding = System.Text.Encoding.UTF8; } catch { }
-            Log.Info("PcroomRemoteManager v0.9.0 시작 — 인자: " + MaskToken(string.Join(" ", args)));
+            Log.Info("PcroomRemoteManager v" + Config.ManagerVersion + " 시작 — 인자: " + MaskToken(string.Join(" ", args)));
             if (args.Length == 0)
             {
                 Log.Info("인자 없음 — 유저 더블클릭으로 판단, setup 실행");
