@@ -335,8 +335,8 @@ namespace PcroomRemoteManager
                     Log.Error("Moonlight 설치 실패");
                     return false;
                 }
-                int wib = 0;
-                while (wib < 15 && !System.IO.File.Exists(mlPath)) { System.Threading.Thread.Sleep(1000); wib++; }
+                int waited = 0;
+                while (waited < 15 && !System.IO.File.Exists(mlPath)) { System.Threading.Thread.Sleep(1000); waited++; }
                 if (!System.IO.File.Exists(mlPath))
                 {
                     Log.Error("설치 후에도 Moonlight.exe 없음: " + mlPath);
@@ -347,8 +347,8 @@ namespace PcroomRemoteManager
             string marker = System.IO.Path.Combine(Config.RootDir, "sunshine_paired_" + host.Replace(':', '_').Replace('.', '_') + ".flag");
             // 좌석 포트(47989) 연결 확인 — 최대 8초, 연결 성공만 통과로 인정
             bool portOk = false;
-            var pw = System.Diagnostics.Stopwatch.StartNew();
-            while (pw.ElapsedMilliseconds < 8000 && !portOk)
+            var portWatch = System.Diagnostics.Stopwatch.StartNew();
+            while (portWatch.ElapsedMilliseconds < 8000 && !portOk)
             {
                 try
                 {
@@ -366,7 +366,7 @@ namespace PcroomRemoteManager
                 Log.Error("[sunshine] 좌석 포트(47989) 응답 없음 — 접속 불가 좌석 host=" + host);
                 return false;
             }
-            Log.Info("[sunshine] 좌석 포트 확인 " + pw.ElapsedMilliseconds + "ms");
+            Log.Info("[sunshine] 좌석 포트 확인 " + portWatch.ElapsedMilliseconds + "ms");
 
             if (serverNeedPair == true || !System.IO.File.Exists(marker))
             {
@@ -411,20 +411,20 @@ namespace PcroomRemoteManager
                 }
 
                 // 페어링 완료 감지: exit 0 또는 서버 paired 확인
-                bool paired1 = false;
-                bool exited1 = false;
-                for (int tick = 0; tick < 45 && !paired1; tick++)
+                bool paired = false;
+                bool exited = false;
+                for (int tick = 0; tick < 45 && !paired; tick++)
                 {
                     if (pairProc.WaitForExit(1000))
                     {
-                        exited1 = true;
-                        paired1 = (pairProc.ExitCode == 0);
+                        exited = true;
+                        paired = (pairProc.ExitCode == 0);
                         break;
                     }
                     if (ServerApi.SunshinePaired(pairTicket))
                     {
                         System.Threading.Thread.Sleep(2500);
-                        paired1 = true;
+                        paired = true;
                         break;
                     }
                 }
@@ -432,9 +432,9 @@ namespace PcroomRemoteManager
                 {
                     try { pairProc.Kill(); } catch { }
                 }
-                if (!paired1)
+                if (!paired)
                 {
-                    Log.Error("[sunshine] 페어링 실패 (" + (exited1 ? ("exit=" + pairProc.ExitCode) : "timeout") + ")");
+                    Log.Error("[sunshine] 페어링 실패 (" + (exited ? ("exit=" + pairProc.ExitCode) : "timeout") + ")");
                     return false;
                 }
                 System.IO.File.WriteAllText(marker, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
