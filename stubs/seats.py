@@ -1,4 +1,4 @@
-"""Stand-in for the Sunshine seats (devices): one listener per seat on <host>:47989, the port the connect job
+"""Stand-in for the Sunshine seats (devices): one listener per seat on <host>:47989, the port the connect command
 checks first. The Moonlight stand-in sends one line, 'PAIR <pin> <client>' or 'STREAM <client>'. A seat accepts
 a pairing only with the PIN that the backend was given for it (give_pin), and a stream only from a client that
 paired with it; it holds the stream until the client hangs up. The backend (backend.py) starts the seats."""
